@@ -289,3 +289,7 @@ sealed class Nexon {
   Write(Path.Combine(dir,"last.txt"),DateTime.UtcNow.Ticks.ToString());
  }
 }
+/// <summary>
+/// One character as the account list, a name search or the lookup server names it.
+/// </summary>
+sealed class Profile{public string Name,World,Id;public int Level;public bool PublicLookup;}
