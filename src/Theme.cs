@@ -32,6 +32,11 @@ internal static class Theme
     /// falls outside this array.
     /// </summary>
     static readonly Font[,] cache = new Font[2, 30];
+    /// <summary>
+    /// Mono's libgdiplus draws a private collection's fonts as empty boxes, so under Mono the
+    /// installed family of the same name (Debian's fonts-nanum) is used, bold for the semibold face.
+    /// </summary>
+    static readonly bool Mono = Type.GetType("Mono.Runtime") != null;
     public static int Px(int value)
     {
         // Rounds halves away from zero. For example, 10 × 1.25 = 12.5 becomes 13.
@@ -132,7 +137,8 @@ internal static class Theme
         // Weight comes from picking the semibold family, so the style stays Regular. Pixel units
         // make size a pixel height under the current transform.
         Font font = cache[bold ? 1 : 0, size] ??
-            (cache[bold ? 1 : 0, size] = new Font(families[bold ? 1 : 0].Families[0], size,
+            (cache[bold ? 1 : 0, size] = Mono ? new Font(families[bold ? 1 : 0].Families[0].Name, size,
+            bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel) : new Font(families[bold ? 1 : 0].Families[0], size,
             FontStyle.Regular, GraphicsUnit.Pixel));
         g.TextRenderingHint = TextRenderingHint.AntiAlias;
         using (SolidBrush brush = new SolidBrush(C(color)))
