@@ -113,7 +113,7 @@ sealed class Nexon {
   // A cache file that fails to parse falls through to a new request.
   if(minutes>0&&File.Exists(saved)&&File.GetLastWriteTimeUtc(saved)>DateTime.UtcNow.AddMinutes(-minutes)){try{return json.Deserialize<Dictionary<string,object>>(File.ReadAllText(saved));}catch(ArgumentException){}}
   Reserve();
-  HttpWebRequest req=(HttpWebRequest)WebRequest.Create("https://open.api.nexon.com/maplestory/v1/"+path+(query==""?"":"?"+query));
+  HttpWebRequest req=(HttpWebRequest)WebRequest.Create((Environment.GetEnvironmentVariable("PELRAVIA_MAPLE_API")??"https://open.api.nexon.com")+"/maplestory/v1/"+path+(query==""?"":"?"+query));
   // With redirects off, a 3xx arrives as a non-OK response and is rejected at the status check
   // below.
   req.AllowAutoRedirect=false;req.Headers["x-nxopen-api-key"]=key;req.Timeout=12000;req.ReadWriteTimeout=12000;
