@@ -83,7 +83,7 @@ public class HuntReplyTests
             Assert.Equal("봄바람 머무는 곳 3", hunt.Current.Name);
             hunt.Easy = true;
             Assert.Equal("봄바람 머무는 곳 1", hunt.Current.Name);
-            sync.Bind("별하늘");
+            sync.Bind("Star");
             await sync.Tick(275, false);
             Assert.Equal("레벨 불일치", sync.Error);
             Assert.Null(sync.Stats);
@@ -99,7 +99,7 @@ public class HuntReplyTests
             var sync = new RefreshState();
             sync.Bind("루나빛");
             Task tick = sync.Tick(275, false);
-            sync.Bind("별하늘");
+            sync.Bind("Star");
             await tick;
             Assert.Null(sync.Stats);
             Assert.Null(sync.Selected);
