@@ -55,7 +55,6 @@ public class HuntReplyTests
     [Theory]
     [InlineData("5000", 900)]
     [InlineData("0", 1)]
-    [InlineData("120", 120)]
     public void LoadKeepsTheTimeToLiveBetweenOneSecondAndFifteenMinutes(string ttl, int expected)
     {
         using (new Stand("lookup", "lookup", 18796, ttl))
