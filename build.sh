@@ -20,6 +20,7 @@ screen=$!
 trap 'kill $screen; rm -rf "$work"' EXIT
 until [ -s "$work/display" ]; do sleep 0.1; done
 export DISPLAY=:$(cat "$work/display") XDG_DATA_HOME="$work/data"
+mkdir -p "$XDG_DATA_HOME"
 runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 run() { mono "$runner" out/MapleHunt.Tests.dll -noshadow -noappdomain -parallel none "$@" | tee -a "$work/log"; return "${PIPESTATUS[0]}"; }
 status=0

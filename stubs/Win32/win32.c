@@ -16,7 +16,6 @@
 #include <stdlib.h>
 #include <string.h>
 #include <X11/Xlib.h>
-#include <X11/Xatom.h>
 #include <X11/keysym.h>
 #include <mono/jit/jit.h>
 #include <mono/metadata/assembly.h>
