@@ -497,12 +497,12 @@ public class Overlay : Form, ILayerWindow {
             FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterScreen,
             MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false, TopMost = true, BackColor = Theme.C(0x12171E),
             ForeColor = Theme.C(0xECE8E1), AutoScaleMode = AutoScaleMode.Dpi })
-        using (Font font = new Font("맑은 고딕", 10)) {
+        using (Font font = new Font("맑은 고딕", 10), small = new Font("맑은 고딕", 9)) {
             form.Font = font;
             Label note = new Label {Text = "연결하면 또와 서버에서 닉네임으로 공개 정보를 조회해요.",
-                ForeColor = Theme.C(0xB9B4AB), Bounds = new Rectangle(13, 75, 326, 22), Font = new Font("맑은 고딕", 9)};
+                ForeColor = Theme.C(0xB9B4AB), Bounds = new Rectangle(13, 75, 326, 22), Font = small};
             Label source = new Label {Text = "Data based on NEXON Open API",
-                ForeColor = Theme.C(0x99A1AA), Bounds = new Rectangle(13, 97, 326, 20), Font = new Font("맑은 고딕", 9)};
+                ForeColor = Theme.C(0x99A1AA), Bounds = new Rectangle(13, 97, 326, 20), Font = small};
             Label label = new Label {Text = "닉네임", AutoSize = true, Location = new Point(13, 13)};
             TextBox box = new TextBox {Text = sync.Nickname, MaxLength = 12, AccessibleName = "닉네임", Location = new Point(16, 40), Width = 238};
             Button save = new Button {Text = "연결", DialogResult = DialogResult.OK, Bounds = new Rectangle(262, 38, 74, 30), FlatStyle = FlatStyle.Flat};
