@@ -193,10 +193,10 @@ int NextHotkey(void **window, int32_t *id)
     return found;
 }
 
-/* MOD_ALT 1, MOD_CONTROL 2, MOD_SHIFT 4, MOD_WIN 8; keys F1-F24, digits and letters. */
+/* MOD_ALT 1, MOD_CONTROL 2, MOD_SHIFT 4, MOD_WIN 8; keys F1-F24. */
 int RegisterHotKey(void *window, int32_t id, uint32_t modifiers, uint32_t key)
 {
-    KeySym sym = key >= 0x70 && key <= 0x87 ? XK_F1 + (key - 0x70) : (key >= '0' && key <= '9') || (key >= 'A' && key <= 'Z') ? (KeySym)(key | 0x20) : NoSymbol;
+    KeySym sym = key >= 0x70 && key <= 0x87 ? XK_F1 + (key - 0x70) : NoSymbol;
     unsigned mask = (modifiers & 1 ? Mod1Mask : 0) | (modifiers & 2 ? ControlMask : 0) | (modifiers & 4 ? ShiftMask : 0) | (modifiers & 8 ? Mod4Mask : 0);
     Display *x = begin();
     if (!x) return 0;
