@@ -229,8 +229,8 @@ public class Overlay : Form, ILayerWindow {
         };
         // The hover flag lives on the model so that the card, not the mode window, draws the hover
         // look.
-        mode.MouseEnter += (param0, param1) => { picks.HoverMode = true; card.Invalidate(); };
-        mode.MouseLeave += (param0, param1) => { picks.HoverMode = false; card.Invalidate(); };
+        mode.MouseEnter += (sender, e) => { picks.HoverMode = true; card.Invalidate(); };
+        mode.MouseLeave += (sender, e) => { picks.HoverMode = false; card.Invalidate(); };
         // Counts a click only when the left button is released inside the mode window.
         mode.MouseUp += (sender, e) => { if (e.Button == MouseButtons.Left && mode.ClientRectangle.Contains(e.Location)) Popup(true); };
         bar.Extra = sync.Paint;
@@ -242,8 +242,8 @@ public class Overlay : Form, ILayerWindow {
             if (sync.Remote && (e.Button == MouseButtons.Right || (e.Button == MouseButtons.Left && sync.Selected == null))) BindName();
             else if (e.Button == MouseButtons.Left && picks.Level > 0) UpdateData(true);
         };
-        spin.Tick += (param0, param1) => { if (!bar.Visible || !sync.Animating) spin.Stop(); if (bar.Visible) bar.Frame(); };
-        pulse.Tick += (param0, param1) => {
+        spin.Tick += (sender, e) => { if (!bar.Visible || !sync.Animating) spin.Stop(); if (bar.Visible) bar.Frame(); };
+        pulse.Tick += (sender, e) => {
             DateTime now = DateTime.UtcNow;
             // The "mmss" stamp changes once per second, which limits the 200 ms timer to one
             // update per second unless the level changes.
@@ -259,14 +259,14 @@ public class Overlay : Form, ILayerWindow {
             Theme.T(g, "프로그램 종료", 0, 0, 138, 34, 14, 0xFFAAA2, true, TextFormatFlags.HorizontalCenter);
         }, () => { quitting = true; Close(); });
         // Losing focus closes an open popup, except while the program is quitting.
-        Deactivate += (param0, param1) => { if (started && Editing && !quitting) Back(); };
+        Deactivate += (sender, e) => { if (started && Editing && !quitting) Back(); };
         KeyPreview = true;
         KeyDown += (sender, e) => { if (e.KeyCode == Keys.Escape) { e.Handled = true; Back(); } };
-        scan.Tick += (param0, param1) => CheckLive();
+        scan.Tick += (sender, e) => CheckLive();
         // Each tick places the fading hint, moves the popup, and then moves the card; it stops the
         // timer when none of these is active.
-        animation.Tick += (param0, param1) => {
-            long now = this.clock.ElapsedMilliseconds;
+        animation.Tick += (sender, e) => {
+            long now = clock.ElapsedMilliseconds;
             if ((!picks.HintClosed || hint.Fading) && edge.Visible && !Editing) {
                 hint.Place(edge, edge.LeftSide, now);
                 if (picks.HintClosed && !hint.Fading && !card.Visible) animation.Stop();
@@ -330,13 +330,13 @@ public class Overlay : Form, ILayerWindow {
         };
         // The form hides as soon as it is first shown, because it appears only as the popup. Then
         // the hotkey is registered, the panel is placed and screen scanning starts.
-        Shown += (param0, param1) => { Hide(); if (HasBar) pulse.Start(); started = true; Register(); picks.Offline = sync.Remote || !HasBar; card.Model = picks; ShowPanel(); scan.Start(); CheckLive(); };
+        Shown += (sender, e) => { Hide(); if (HasBar) pulse.Start(); started = true; Register(); picks.Offline = sync.Remote || !HasBar; card.Model = picks; ShowPanel(); scan.Start(); CheckLive(); };
         FormClosing += (sender, e) => {
             // While the popup is open, a user close is refused unless the exit button set
             // quitting.
             if (!quitting && e.CloseReason == CloseReason.UserClosing && Editing) e.Cancel = true;
         };
-        FormClosed += (param0, param1) => { spin.Dispose(); pulse.Dispose(); bar.Dispose(); scan.Dispose(); LiveHud.Stop(); animation.Dispose(); outgoing.Dispose(); if (previousMenu != null) previousMenu.Dispose(); if (registered) UnregisterHotKey(Handle, 1); hint.Dispose(); mode.Dispose(); card.Dispose(); edge.Dispose(); layer.Dispose(); };
+        FormClosed += (sender, e) => { spin.Dispose(); pulse.Dispose(); bar.Dispose(); scan.Dispose(); LiveHud.Stop(); animation.Dispose(); outgoing.Dispose(); if (previousMenu != null) previousMenu.Dispose(); if (registered) UnregisterHotKey(Handle, 1); hint.Dispose(); mode.Dispose(); card.Dispose(); edge.Dispose(); layer.Dispose(); };
     }
 
     /// <summary>
@@ -390,7 +390,7 @@ public class Overlay : Form, ILayerWindow {
         // changes cause invalidation and painting.
         placing = true;
         try {
-            foreach (ActionButton b in this.Controls) {
+            foreach (ActionButton b in Controls) {
                 // The exit button is shown only when not choosing, and the mode buttons only when
                 // choosing.
                 bool show = choosing != (b == exit);
@@ -481,7 +481,7 @@ public class Overlay : Form, ILayerWindow {
     /// </summary>
     void FinishClose() {
         editing = closingPopup = false; Hide();
-        foreach (ActionButton b in this.Controls) b.ResetHover();
+        foreach (ActionButton b in Controls) b.ResetHover();
         edge.Editing = false; edge.Invalidate();
         if (!registered) Register();
         if (edge.Visible && !picks.HintClosed) { hint.Place(edge, edge.LeftSide, clock.ElapsedMilliseconds); animation.Start(); }
@@ -511,9 +511,9 @@ public class Overlay : Form, ILayerWindow {
             form.Controls.AddRange(new Control[] {label, box, save, unbind, cancel, note, source});
             form.AcceptButton = save; form.CancelButton = cancel;
             // The connect button is enabled only for a name that HuntReply.ValidName accepts.
-            box.TextChanged += (param0, param1) => save.Enabled = HuntReply.ValidName(box.Text.Trim());
+            box.TextChanged += (sender, e) => save.Enabled = HuntReply.ValidName(box.Text.Trim());
             save.Enabled = HuntReply.ValidName(box.Text);
-            form.Shown += (param0, param1) => { box.SelectAll(); box.Focus(); };
+            form.Shown += (sender, e) => { box.SelectAll(); box.Focus(); };
             DialogResult result = form.ShowDialog();
             if (result == DialogResult.OK || result == DialogResult.No) {
                 string saved = result == DialogResult.No ? "" : box.Text.Trim();
@@ -555,7 +555,7 @@ public class Overlay : Form, ILayerWindow {
     Button Add(string title, int x, int y, int w, int h, Action<Graphics, bool> paint, Action click) {
         ActionButton b = new ActionButton { Text = title, AccessibleName = title, Name = title, Draw = paint };
         b.SetBounds(Theme.Px(x), Theme.Px(y), Theme.Px(x + w) - Theme.Px(x), Theme.Px(y + h) - Theme.Px(y));
-        b.Click += (param0, param1) => { if (!closingPopup) click(); };
+        b.Click += (sender, e) => { if (!closingPopup) click(); };
         Controls.Add(b); return b;
     }
 
@@ -721,7 +721,7 @@ public class Overlay : Form, ILayerWindow {
         g.Restore(state);
         // The buttons render after the scale state is restored, and only those belonging to the
         // current menu.
-        foreach (ActionButton b in this.Controls)
+        foreach (ActionButton b in Controls)
             if (choosing != (b == exit)) b.Render(g);
     }
 
