@@ -155,10 +155,10 @@ internal sealed class Hunt
         // the divider sits at 306, and the current value fills 211 to 292.
         int forceWidth = force.Length * 9 + 3;
         int divider = 345 - forceWidth, currentWidth = divider - 14 - 211;
-        int color = current < required ? 16742263 : 15526113;
+        int color = current < required ? 0xFF7777 : Theme.Text;
         Theme.T(g, current.ToString(), 211, 90, currentWidth, 23, 15, color, true, flags);
-        Theme.T(g, "/", divider - 13, 90, 13, 23, 14, 10068394, false, TextFormatFlags.HorizontalCenter);
-        Theme.T(g, force, divider, 90, forceWidth, 23, 14, 10068394, false, flags);
+        Theme.T(g, "/", divider - 13, 90, 13, 23, 14, Theme.Muted, false, TextFormatFlags.HorizontalCenter);
+        Theme.T(g, force, divider, 90, forceWidth, 23, 14, Theme.Muted, false, flags);
     }
 
     /// <summary>
@@ -174,11 +174,11 @@ internal sealed class Hunt
         string level = Level > 0 ? "Lv." + Level : "사냥터";
         if (s != null) level += "  " + s.Job;
         else if (Reference) level += "  사냥터 참고";
-        Theme.Surface(g, 360, 120, 14, 921878, 0);
+        Theme.Surface(g, 360, 120, 14, 0x0E1116, 0);
         
         var rightText = TextFormatFlags.Right;
-        Theme.T(g, level, valueX, 4, titleWidth, 27, 14, 12170411, true, TextFormatFlags.Default);
-        Theme.T(g, s == null ? Notice : DisplayName, 170, 4, 112, 27, 13, 10068394, false, rightText);
+        Theme.T(g, level, valueX, 4, titleWidth, 27, 14, Theme.Label, true, TextFormatFlags.Default);
+        Theme.T(g, s == null ? Notice : DisplayName, 170, 4, 112, 27, 13, Theme.Muted, false, rightText);
         Theme.Rule(g, valueX, 68, 330);
 
         // When no field is reachable but a minimum exists, that field's region and force are still
@@ -190,8 +190,8 @@ internal sealed class Hunt
             // matched stats with no qualifying field, stats at another level, or no stats at all.
             string text = Level == 0 ? (WaitReason != "" ? WaitReason : "레벨 확인 중")
                 : Level < 260 || Level > 289 ? "Lv. 10–289" : s != null ? "추천 조건 미충족" : Character != null ? "캐릭터 레벨 불일치" : Missing;
-            Theme.T(g, text, valueX, 29, 267, 34, 18, 15526113, true);
-            Theme.T(g, "Ctrl + F8", valueX, 77, 330, 30, 14, 12170411);
+            Theme.T(g, text, valueX, 29, 267, 34, 18, Theme.Text, true);
+            Theme.T(g, "Ctrl + F8", valueX, 77, 330, 30, 14, Theme.Label);
         }
         else
         {
@@ -201,12 +201,12 @@ internal sealed class Hunt
             int pin = 23, pinPoint = 46;
             Theme.Pin(g, pin, pinPoint);
             int nameStart = 39, nameEnd = 230, nameWidth = nameEnd - nameStart;
-            Theme.T(g, map == null ? "어센틱포스 부족" : map.Name, nameStart, titleTop, nameWidth, 36, titleSize, 15526113, true);
-            if (HoverMode) Theme.Box(g, 230, 30, 60, 32, 7, 2238253, 3488580);
-            Theme.T(g, Easy ? "지형" : "효율", 231, 29, 37, 34, 14, 13149284, true, rightText);
+            Theme.T(g, map == null ? "어센틱포스 부족" : map.Name, nameStart, titleTop, nameWidth, 36, titleSize, Theme.Text, true);
+            if (HoverMode) Theme.Box(g, 230, 30, 60, 32, 7, 0x22272D, 0x353B44);
+            Theme.T(g, Easy ? "지형" : "효율", 231, 29, 37, 34, 14, Theme.Gold, true, rightText);
             bool arcane = display.From >= 200;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            using (var pen = new Pen(Theme.C(10068394), 1.5f))
+            using (var pen = new Pen(Theme.C(Theme.Muted), 1.5f))
             {
                 pen.LineJoin = LineJoin.Round; pen.StartCap = LineCap.Round; pen.EndCap = LineCap.Round;
                 g.DrawLines(pen, new[] { new PointF(276f, 42.5f), new PointF(279.5f, 46f), new PointF(276f, 49.5f) });
@@ -214,18 +214,18 @@ internal sealed class Hunt
 
             if (Training || Reference)
             {
-                Theme.T(g, "지역", 15, 72, 126, 18, 12, 10068394, false);
-                Theme.T(g, display.Region, 15, 90, 132, 23, 15, 15526113, true);
+                Theme.T(g, "지역", 15, 72, 126, 18, 12, Theme.Muted, false);
+                Theme.T(g, display.Region, 15, 90, 132, 23, 15, Theme.Text, true);
                 if (display.Force > 0)
                 {
                     // Route spots from level 200 compare against Arcane, and earlier ones against
                     // Star. Without stats, -1 switches to showing only the requirement.
                     int current = s == null ? -1 : arcane ? s.Arcane : s.Star;
                     string label = Reference ? "어센틱포스" : arcane ? "아케인포스" : "스타포스";
-                    Theme.T(g, current < 0 ? "필요 " + label : label, 213, 72, 132, 18, 12, 10068394, false, rightText);
+                    Theme.T(g, current < 0 ? "필요 " + label : label, 213, 72, 132, 18, 12, Theme.Muted, false, rightText);
                     if (current < 0)
                     {
-                        Theme.T(g, display.Force.ToString(), 217, 90, 128, 23, 15, 15526113, true, rightText);
+                        Theme.T(g, display.Force.ToString(), 217, 90, 128, 23, 15, Theme.Text, true, rightText);
                     }
                     else
                     {
@@ -236,22 +236,22 @@ internal sealed class Hunt
                 {
                     // Rows with no force requirement show their Note instead, with a label chosen
                     // by level band or by the note's prefix.
-                    Theme.T(g, Level >= 200 ? "아케인포스 30 미만" : display.Note.StartsWith("길라잡이") ? "이동" : "사냥 정보", 149, 72, 196, 18, 12, 10068394, false, rightText);
-                    Theme.T(g, display.Note, 136, 90, 209, 23, 14, 15526113, true, rightText);
+                    Theme.T(g, Level >= 200 ? "아케인포스 30 미만" : display.Note.StartsWith("길라잡이") ? "이동" : "사냥 정보", 149, 72, 196, 18, 12, Theme.Muted, false, rightText);
+                    Theme.T(g, display.Note, 136, 90, 209, 23, 14, Theme.Text, true, rightText);
                 }
                 return;
             }
             // From here the stats path runs, which is only reached when Matched is non-null
             // because Current and Minimum both require it.
             int infoTop = 72, valueTop = 90, startX = 15;
-            Theme.T(g, "인게임 전투력", startX, infoTop, 102, 18, 12, 10068394);
-            Theme.T(g, s.Power.ToString("N0"), startX, valueTop, valueW, 23, 15, 15526113, true);
+            Theme.T(g, "인게임 전투력", startX, infoTop, 102, 18, 12, Theme.Muted);
+            Theme.T(g, s.Power.ToString("N0"), startX, valueTop, valueW, 23, 15, Theme.Text, true);
 
             int regionX = 131, regionW = 100;
             int forceLabelX = 239, forceLabelW = 106;
-            Theme.T(g, "지역", regionX, infoTop, regionW, 18, 12, 10068394);
-            Theme.T(g, display.Region, regionX, valueTop, regionW, 23, 15, 15526113, true);
-            Theme.T(g, "어센틱포스", forceLabelX, infoTop, forceLabelW, 18, 12, 10068394, false, rightText);
+            Theme.T(g, "지역", regionX, infoTop, regionW, 18, 12, Theme.Muted);
+            Theme.T(g, display.Region, regionX, valueTop, regionW, 23, 15, Theme.Text, true);
+            Theme.T(g, "어센틱포스", forceLabelX, infoTop, forceLabelW, 18, 12, Theme.Muted, false, rightText);
             DrawForce(g, s.Force, display.Force);
         }
     }

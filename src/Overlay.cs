@@ -217,8 +217,8 @@ public class Overlay : Form, ILayerWindow {
         for (int d = 0; d < 2; d++) { bool easy = d == 1; string label = easy ? "편한 지형" : "경험치 효율";
             Add(label, 8 + d * (102 + 4), 15, 102, 34, (g, hover) => {
                 bool on = picks.Easy == easy;
-                if (on || hover) Theme.Box(g, 0, 0, 102, 34, 8, on ? 0x30291E : 0x252930, on ? 0x92784B : 0x252930);
-                Theme.T(g, label, 0, 0, 102, 34, 15, on ? 0xC8A464 : 0xB9B4AB, on, TextFormatFlags.HorizontalCenter);
+                if (on || hover) Theme.Box(g, 0, 0, 102, 34, 8, on ? 0x30291E : Theme.Line, on ? 0x92784B : Theme.Line);
+                Theme.T(g, label, 0, 0, 102, 34, 15, on ? Theme.Gold : Theme.Label, on, TextFormatFlags.HorizontalCenter);
             }, () => { if (picks.Easy != easy) { picks.Easy = easy; Changed(); } if (error == "") Back(); });
         }
         // Fills the whole mode window at alpha 1, which the eye cannot see, so the card's own
@@ -495,14 +495,14 @@ public class Overlay : Form, ILayerWindow {
     void BindName() {
         using (Form form = new Form {Text = "사냥터 · 캐릭터 연결", ClientSize = new Size(352, 166),
             FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterScreen,
-            MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false, TopMost = true, BackColor = Theme.C(0x12171E),
-            ForeColor = Theme.C(0xECE8E1), AutoScaleMode = AutoScaleMode.Dpi })
+            MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false, TopMost = true, BackColor = Theme.C(Theme.Card),
+            ForeColor = Theme.C(Theme.Text), AutoScaleMode = AutoScaleMode.Dpi })
         using (Font font = new Font("맑은 고딕", 10), small = new Font("맑은 고딕", 9)) {
             form.Font = font;
             Label note = new Label {Text = "연결하면 또와 서버에서 닉네임으로 공개 정보를 조회해요.",
-                ForeColor = Theme.C(0xB9B4AB), Bounds = new Rectangle(13, 75, 326, 22), Font = small};
+                ForeColor = Theme.C(Theme.Label), Bounds = new Rectangle(13, 75, 326, 22), Font = small};
             Label source = new Label {Text = "Data based on NEXON Open API",
-                ForeColor = Theme.C(0x99A1AA), Bounds = new Rectangle(13, 97, 326, 20), Font = small};
+                ForeColor = Theme.C(Theme.Muted), Bounds = new Rectangle(13, 97, 326, 20), Font = small};
             Label label = new Label {Text = "닉네임", AutoSize = true, Location = new Point(13, 13)};
             TextBox box = new TextBox {Text = sync.Nickname, MaxLength = 12, AccessibleName = "닉네임", Location = new Point(16, 40), Width = 238};
             Button save = new Button {Text = "연결", DialogResult = DialogResult.OK, Bounds = new Rectangle(262, 38, 74, 30), FlatStyle = FlatStyle.Flat};
