@@ -15,8 +15,8 @@ using System.Windows.Forms;
 class PanelWindow : Control, ILayerWindow
 {
     // Native, non-focusable overlay windows with the per-pixel alpha cutout.
-    const int NoActivate = 0x08000000, ToolWindow = 0x80, Topmost = 0x8;
-    const int Layered = 0x80000, Transparent = 0x20;
+    internal const int NoActivate = 0x08000000, ToolWindow = 0x80, Topmost = 0x8;
+    internal const int Layered = 0x80000, Transparent = 0x20;
     readonly bool tab;
     readonly LayerBuffer layer = new LayerBuffer();
     byte opacity = 255;

@@ -46,9 +46,8 @@ public sealed class GripHint : Control
         {
             CreateParams p = base.CreateParams;
             p.Style = unchecked((int)0x80000000);
-            // These are the same extended-style bits that PanelWindow names NoActivate, Layered,
-            // ToolWindow, Transparent and Topmost, so clicks pass through the hint.
-            p.ExStyle = 0x08000000 | 0x80000 | 0x80 | 0x20 | 0x8;
+            // Transparent lets clicks pass through the hint.
+            p.ExStyle = PanelWindow.NoActivate | PanelWindow.Layered | PanelWindow.ToolWindow | PanelWindow.Transparent | PanelWindow.Topmost;
             return p;
         }
     }

@@ -31,10 +31,10 @@ public class Overlay : Form, ILayerWindow {
     [DllImport("user32.dll")] static extern bool RegisterHotKey(IntPtr h, int id, uint mod, uint key);
     [DllImport("user32.dll")] static extern bool UnregisterHotKey(IntPtr h, int id);
     /// <summary>
-    /// Adds one extended style bit to the base parameters before the handle is created; the menu's
+    /// Adds the layered extended style before the handle is created; the menu's
     /// pixels reach the screen through layer.RenderAt in Frame.
     /// </summary>
-    protected override CreateParams CreateParams { get { CreateParams cp = base.CreateParams; cp.ExStyle |= 0x00080000; return cp; } }
+    protected override CreateParams CreateParams { get { CreateParams cp = base.CreateParams; cp.ExStyle |= PanelWindow.Layered; return cp; } }
     /// <summary>
     /// Sizes are device-independent units that Theme.Px scales; the mode menu is 224 wide and the
     /// exit menu 154.
@@ -619,14 +619,14 @@ public class Overlay : Form, ILayerWindow {
     static int Clamp(int n, int low, int high) { return Math.Max(low, Math.Min(n, high)); }
     /// <summary>
     /// The grip is 28 by 106. While the hint is still showing and no drag is running, a margin of
-    /// hint width plus 16 is kept so the hint fits beside the grip.
+    /// hint width plus GripHint.OuterGap is kept so the hint fits beside the grip.
     /// </summary>
     void Position(Point point) {
         Rectangle screen = Screen.FromPoint(point).WorkingArea;
         int x = Clamp(point.X, screen.Left, screen.Right - Theme.Px(28));
         int y = Clamp(point.Y, screen.Top, screen.Bottom - Theme.Px(106));
         if (!picks.HintClosed && !dragging) {
-            int margin = hint.Width + Theme.Px(16);
+            int margin = hint.Width + Theme.Px(GripHint.OuterGap);
             x = Clamp(x, screen.Left + margin, screen.Right - Theme.Px(28) - margin);
         }
         // In the left half the card goes 36 px right of the grip's left edge, and otherwise 368 px
