@@ -63,15 +63,15 @@ internal static class Reader
         // above its bottom edge.
         int offset = image.Height == 23 ? 0 : image.Height - 41;
         if (offset < 0 || image.Width < 60) return 0;
-        int rank = 0;
+        int marks = 0;
         foreach (var p in new[] { new Point(9, 9), new Point(9, 12), new Point(9, 16), new Point(12, 17), new Point(17, 16), new Point(23, 17), new Point(23, 18) })
         {
-            Color rankColor = image.GetPixel(p.X, offset + p.Y);
-            if (Math.Min(rankColor.R, Math.Min(rankColor.G, rankColor.B)) > 125) rank++;
+            Color mark = image.GetPixel(p.X, offset + p.Y);
+            if (Math.Min(mark.R, Math.Min(mark.G, mark.B)) > 125) marks++;
         }
         // At least 6 of the 7 marker points must be bright before any digits are read.
-        if (rank < 6) return 0;
-        int tens = 0, ones = 0, gray = 0, punctuation = 0;
+        if (marks < 6) return 0;
+        int tens = 0, ones = 0, third = 0, punctuation = 0;
         // Counts bright pixels in three 10-pixel digit columns, and near-black pixels in the third
         // column. Fewer than 3 bright pixels there means a two-digit level.
         for (int x = 28; x < 58; x++)
@@ -81,19 +81,19 @@ internal static class Reader
                 int bright = Math.Min(p.R, Math.Min(p.G, p.B));
                 if (x >= 48 && Math.Max(p.R, Math.Max(p.G, p.B)) < 12) punctuation++;
                 if (bright < 125) continue;
-                if (x < 38) tens++; else if (x < 48) ones++; else gray++;
+                if (x < 38) tens++; else if (x < 48) ones++; else third++;
             }
         if (tens < 8 || ones < 8) return 0;
-        bool level = gray < 3;
-        if (level && punctuation > 30) return 0;
-        if (!level)
+        bool twoDigits = third < 3;
+        if (twoDigits && punctuation > 30) return 0;
+        if (!twoDigits)
         {
             // Three-digit levels are read directly. A result of -1 (conflicting reads) ends the
             // whole decode as 0.
             int recovered = Consensus(image, new Rectangle(26, offset, 34, 23), 3);
             if (recovered != 0) return Math.Max(0, recovered);
         }
-        int digitWidth = level ? 20 : 30;
+        int digitWidth = twoDigits ? 20 : 30;
         foreach (int spacing in new[] { 0, 2 })
         using (var padded = new Bitmap(10 + digitWidth * 2 + spacing, 23))
         {
@@ -106,9 +106,9 @@ internal static class Reader
             }
             // Extra scales are tried only for resampled two-digit cells. The first non-zero
             // result, including a conflict, ends the search.
-            foreach (int scale in resampled && level ? new[] { 4, 3, 5 } : new[] { 4 })
+            foreach (int scale in resampled && twoDigits ? new[] { 4, 3, 5 } : new[] { 4 })
             {
-                int candidate = Consensus(padded, new Rectangle(Point.Empty, padded.Size), level ? 4 : 6, scale);
+                int candidate = Consensus(padded, new Rectangle(Point.Empty, padded.Size), twoDigits ? 4 : 6, scale);
                 if (candidate != 0) return Math.Max(0, candidate);
             }
         }
@@ -151,11 +151,10 @@ internal static class Reader
         int best = 0; Rectangle bestBox = Rectangle.Empty;
         // Scales are tried in this fixed order. Only a strictly higher score replaces the best, so
         // earlier scales win ties.
-        foreach (double k in new[] { 1.0, 1.25, 1.5, 1.75, 2.0, 0.8, 0.9, 1.1, 1.2, 1.3, 1.4, 1.6, 1.8 })
+        foreach (double scale in new[] { 1.0, 1.25, 1.5, 1.75, 2.0, 0.8, 0.9, 1.1, 1.2, 1.3, 1.4, 1.6, 1.8 })
         {
-            double n = k;
-            int cellWidth = (int)Math.Round(60 * n), cellHeight = (int)Math.Round(23 * n);
-            int[] stroke = Offsets(strokes, n, width), gap = Offsets(gaps, n, width);
+            int cellWidth = (int)Math.Round(60 * scale), cellHeight = (int)Math.Round(23 * scale);
+            int[] stroke = Offsets(strokes, scale, width), gap = Offsets(gaps, scale, width);
             for (int dy = 0; dy <= height - cellHeight; dy++)
             {
                 // Only the first 25 horizontal offsets are tried, so the cell must start near the
