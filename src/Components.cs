@@ -100,17 +100,17 @@ class PanelWindow : Control, ILayerWindow
         if (!tab) { Model.Paint(g); return; }
         Theme.Surface(g, 28, 106, 9, 0x14171D, 0);
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        using (Pen white = new Pen(Theme.C(Editing ? Theme.Gold : Theme.Text), 1.5f))
+        using (Pen gear = new Pen(Theme.C(Editing ? Theme.Gold : Theme.Text), 1.5f))
         {
-            white.StartCap = white.EndCap = LineCap.Round;
+            gear.StartCap = gear.EndCap = LineCap.Round;
             // Draws a gear: an outer ring of radius 5.5, a hub of radius 2 and eight short teeth
             // at 45° steps, all around (13.5, 15.5).
-            g.DrawEllipse(white, 8, 10, 11, 11);
-            g.DrawEllipse(white, 11.5f, 13.5f, 4, 4);
+            g.DrawEllipse(gear, 8, 10, 11, 11);
+            g.DrawEllipse(gear, 11.5f, 13.5f, 4, 4);
             for (int a = 0; a < 8; a++)
             {
                 double v = a * Math.PI / 4; float cos = (float)Math.Cos(v), sin = (float)Math.Sin(v);
-                g.DrawLine(white, 13.5f + 5.5f * cos, 15.5f + 5.5f * sin,
+                g.DrawLine(gear, 13.5f + 5.5f * cos, 15.5f + 5.5f * sin,
                     13.5f + 7 * cos, 15.5f + 7 * sin);
             }
         }

@@ -97,9 +97,9 @@ internal static class Theme
         g.PixelOffsetMode = PixelOffsetMode.Half;
         // Fills the full outline in the rim colour first. The body inset by one pixel then leaves
         // a one-pixel rim showing.
-        using (SolidBrush sky = new SolidBrush(C(0x424B59)))
+        using (SolidBrush rim = new SolidBrush(C(0x424B59)))
         using (GraphicsPath outer = Shape(0, 0, width, height, radius))
-            g.FillPath(sky, outer);
+            g.FillPath(rim, outer);
         using (GraphicsPath inner = Shape(1, 1, width - 2, height - 2, radius - 1))
         using (SolidBrush body = new SolidBrush(C(fill)))
         {
