@@ -322,7 +322,7 @@ internal static class Combat
     /// hyper adjustments found under group and the core enhancement for k. Returns null when no
     /// damage phrase is found or the factor or hit count is not positive.
     /// </summary>
-    private static Part Strike(Book book, string k, Skill skill, String text, String group)
+    private static Part Strike(Book book, string k, Skill skill, string text, string group)
     {
         var body = text.Split(new[] { "[패시브 효과" }, StringSplitOptions.None)[0];
         // Group 1 is the percentage, group 2 the hit count and group 3 an optional repeat count.

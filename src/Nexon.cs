@@ -58,8 +58,8 @@ sealed class Nexon {
   using(SHA256 h=SHA256.Create()){
    // Hex SHA-256 of the id gives a fixed 64-character name that is valid on the file system
    // whatever the id contains.
-   string x=BitConverter.ToString(h.ComputeHash(Encoding.UTF8.GetBytes(p.Id))).Replace("-","");
-   return Path.Combine(Raw,x);
+   string hash=BitConverter.ToString(h.ComputeHash(Encoding.UTF8.GetBytes(p.Id))).Replace("-","");
+   return Path.Combine(Raw,hash);
   }
  }
  /// <summary>
@@ -206,7 +206,7 @@ sealed class Nexon {
  public Profile Search(string name){
   // Lookups live under a hash of the searched name, apart from the per-character folders, and take
   // two calls: name to ocid, then basic.
-  string key;using(SHA256 h=SHA256.Create())key=BitConverter.ToString(h.ComputeHash(Encoding.UTF8.GetBytes(name))).Replace("-","");string folder=Path.Combine(Raw,"lookup",key);
+  string hash;using(SHA256 h=SHA256.Create())hash=BitConverter.ToString(h.ComputeHash(Encoding.UTF8.GetBytes(name))).Replace("-","");string folder=Path.Combine(Raw,"lookup",hash);
   string ocid=Value(Fetch(folder,"id","character_name="+E(name),"",15),"ocid");if(ocid=="")return null;
   var b=Fetch(folder,"character/basic","ocid="+E(ocid),"",15);int level;if(!int.TryParse(Value(b,"character_level"),out level))return null;
   return new Profile{Name=Value(b,"character_name"),World=Value(b,"world_name"),Id=ocid,Level=level,PublicLookup=true};
@@ -237,10 +237,10 @@ sealed class Nexon {
   string guild=Value(basic,"character_guild_name");Phase="랭킹";
   if(guild!=""){
    string context="world_name="+E(p.World)+"&guild_name="+E(guild);
-   var lookup=Fetch(dir,"guild/id",context,"",volatileMinutes);string basicGuild=Value(lookup,"oguild_id");
-   if(basicGuild!="")Fetch(dir,"guild/basic","oguild_id="+E(basicGuild),"",volatileMinutes);
+   var lookup=Fetch(dir,"guild/id",context,"",volatileMinutes);string guildId=Value(lookup,"oguild_id");
+   if(guildId!="")Fetch(dir,"guild/basic","oguild_id="+E(guildId),"",volatileMinutes);
    // Three guild ranking types, 0 to 2, each cached for six hours whatever the manual flag.
-   for(int level=0;level<3;level++)Fetch(dir,"ranking/guild",context+"&date="+date+"&ranking_type="+level,"-"+level,360);
+   for(int type=0;type<3;type++)Fetch(dir,"ranking/guild",context+"&date="+date+"&ranking_type="+type,"-"+type,360);
   }
   foreach(string scope in "overall union theseed achievement".Split(' '))Fetch(dir,"ranking/"+scope,q+"&date="+date,"",360);
   for(int d=0;d<2;d++)Fetch(dir,"ranking/dojang",q+"&date="+date+"&difficulty="+d,"-"+d,360);
@@ -273,8 +273,8 @@ sealed class Nexon {
   foreach(string kind in "notice notice-update notice-event notice-cashshop".Split(' ')){
    // The list field is "notice" for plain notices; otherwise "notice-update" maps to
    // "update_notice".
-   var list2=Fetch(Raw,kind,"","",1440);string root=kind=="notice"?kind:kind.Substring(7)+"_notice";
-   foreach(var item in List(list2,root)){int id;if(int.TryParse(Value(item,"notice_id"),out id))
+   var notices=Fetch(Raw,kind,"","",1440);string root=kind=="notice"?kind:kind.Substring(7)+"_notice";
+   foreach(var item in List(notices,root)){int id;if(int.TryParse(Value(item,"notice_id"),out id))
     Fetch(Path.Combine(Raw,"notices"),kind+"/detail","notice_id="+id,"-"+id,1440);}
   }
   Finish(dir);

@@ -37,7 +37,7 @@ Last=Due=Retry=nextClick=DateTime.MinValue;
 async Task ServerTick(int level,bool manual)
 {
 // Captured before awaiting so a Bind during the request can be detected afterwards.
-var nameToken=Nickname;
+var name=Nickname;
 if(level!=BoundLevel)
 {
 Stats=null;
@@ -47,12 +47,11 @@ Retry=Due=DateTime.MinValue;
 BoundLevel=level;
 }
 // The level is recorded even when out of range, so a later change back still resets state.
-if(level<260||level>289||nameToken==""||Busy)return;
+if(level<260||level>289||name==""||Busy)return;
 var now=DateTime.UtcNow;
 // Retry blocks both kinds of call; manual calls also wait for the 30-second throttle, automatic
 // ones for Due.
 if(now<Retry||(manual?now<nextClick:now<Due))return;
-var name=nameToken;
 Busy=true;Error="";
 HuntReply reply=null;
 try
@@ -277,17 +276,17 @@ internal sealed class HuntReply
             new {name=nickname,refresh}));
         if(Endpoint.StartsWith("https://",StringComparison.Ordinal))
             System.Net.ServicePointManager.SecurityProtocol=System.Net.SecurityProtocolType.Tls12;
-        var request_object=(System.Net.HttpWebRequest)System.Net.WebRequest.Create(Endpoint);
-        request_object.Method="POST";request_object.AllowAutoRedirect=false;
-        request_object.ContentType="application/json";request_object.ContentLength=request.Length;
-        request_object.Headers["X-Maple-Client"]="1";
-        request_object.Timeout=request_object.ReadWriteTimeout=25000;
-        if(request_object.RequestUri.IsLoopback)request_object.Proxy=null;
+        var webRequest=(System.Net.HttpWebRequest)System.Net.WebRequest.Create(Endpoint);
+        webRequest.Method="POST";webRequest.AllowAutoRedirect=false;
+        webRequest.ContentType="application/json";webRequest.ContentLength=request.Length;
+        webRequest.Headers["X-Maple-Client"]="1";
+        webRequest.Timeout=webRequest.ReadWriteTimeout=25000;
+        if(webRequest.RequestUri.IsLoopback)webRequest.Proxy=null;
         try
         {
-            using (Stream outgoing=request_object.GetRequestStream())
+            using (Stream outgoing=webRequest.GetRequestStream())
                 outgoing.Write(request,0,request.Length);
-            using (var response=(System.Net.HttpWebResponse)request_object.GetResponse())
+            using (var response=(System.Net.HttpWebResponse)webRequest.GetResponse())
             using (var reader=new StreamReader(response.GetResponseStream(),
                                                System.Text.Encoding.UTF8))
             {
@@ -310,7 +309,7 @@ internal sealed class HuntReply
             using(response)throw new Nexon.Limit(
                      response==null?"조회 지연":
                      response.StatusCode==(System.Net.HttpStatusCode)422?"레벨 불일치":
-                     response.StatusCode==(System.Net.HttpStatusCode)404?"닉네임 확인":
+                     response.StatusCode==System.Net.HttpStatusCode.NotFound?"닉네임 확인":
                      "조회 지연");
         }
     }
