@@ -667,7 +667,7 @@ public class Overlay : Form, ILayerWindow {
         // Hotkey messages with id 1, the id registered in Register, toggle the whole overlay.
         if (m.Msg == 0x0312 && m.WParam.ToInt32() == 1) Toggle(true);
         base.WndProc(ref m);
-        // For the second listed message, once the panel exists, the layout is run again from the
+        // On a display change (0x007E), once the panel exists, the layout is run again from the
         // grip's current location so every piece is clamped to the current working areas.
         if (m.Msg == 0x007E && started && card.Model != null) Position(edge.Location);
     }
